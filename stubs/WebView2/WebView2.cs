@@ -243,12 +243,9 @@ namespace Microsoft.Web.WebView2.Core
             if (!document) return;
             Source = uri;
             view.Invalidate();
-            lock (folders)
-            {
-                if (reader != null) return;
-                reader = new Thread(ReadLines) { IsBackground = true };
-                reader.Start();
-            }
+            if (reader != null) return;
+            reader = new Thread(ReadLines) { IsBackground = true };
+            reader.Start();
         }
 
         private string MappedFile(string uri)
