@@ -523,6 +523,11 @@ namespace LanteMex
             {
                 return "lantemex-backup.json";
             }
+            // Path.GetFileName throws on characters a path can't hold, such as | or ".
+            foreach (char bad in Path.GetInvalidPathChars())
+            {
+                name = name.Replace(bad, '_');
+            }
             name = Path.GetFileName(name.Replace('/', '\\'));
             foreach (char bad in Path.GetInvalidFileNameChars())
             {
