@@ -81,7 +81,7 @@ namespace LanteMex {
       System.Threading.Thread.Sleep(1500);
       // Setup is about to open its own window. Say that while this one is still
       // here to have it, or Windows takes the new window away from under the click.
-      Native.AllowSetForegroundWindow(unchecked((int)0xFFFFFFFF));
+      Native.AllowSetForegroundWindow(Native.ASFW_ANY);
       Updater.Start(path);
     }
 

@@ -90,11 +90,10 @@ namespace LanteMex {
         File.Move(path, Path.Combine(bin, Path.GetFileName(path)));
         return;
       }
-      // FOF_NOCONFIRMATION | FOF_SILENT | FOF_ALLOWUNDO | FOF_NOERRORUI.
       var op = new Native.SHFILEOPSTRUCT();
-      op.wFunc = 3;
+      op.wFunc = Native.FO_DELETE;
       op.pFrom = Path.GetFullPath(path) + "\0";
-      op.fFlags = (ushort)0x0454;
+      op.fFlags = (ushort)(Native.FOF_NOCONFIRMATION | Native.FOF_SILENT | Native.FOF_ALLOWUNDO | Native.FOF_NOERRORUI);
       Native.SHFileOperation(ref op);
     }
   }

@@ -679,7 +679,7 @@ namespace LanteMex
         {
             if (WindowState == FormWindowState.Minimized)
             {
-                Native.ShowWindow(Handle, 9); // SW_RESTORE
+                Native.ShowWindow(Handle, Native.SW_RESTORE);
             }
             if (!Visible)
             {
@@ -722,13 +722,13 @@ namespace LanteMex
         // When the monitor's scale changes, the window takes the rectangle Windows suggests.
         protected override void WndProc(ref Message m)
         {
-            if (m.Msg == 0x02E0) // WM_DPICHANGED
+            if (m.Msg == Native.WM_DPICHANGED)
             {
                 Native.RECT suggested = (Native.RECT)Marshal.PtrToStructure(m.LParam, typeof(Native.RECT));
                 Native.SetWindowPos(Handle, IntPtr.Zero,
                     suggested.Left, suggested.Top,
                     suggested.Right - suggested.Left, suggested.Bottom - suggested.Top,
-                    0x0014); // SWP_NOZORDER | SWP_NOACTIVATE
+                    Native.SWP_NOZORDER | Native.SWP_NOACTIVATE);
                 m.Result = IntPtr.Zero;
                 return;
             }

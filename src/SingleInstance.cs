@@ -56,7 +56,7 @@ namespace LanteMex
         public void ShowFirst()
         {
             // Lets the run already going take the focus.
-            Native.AllowSetForegroundWindow(-1);
+            Native.AllowSetForegroundWindow(Native.ASFW_ANY);
             show.Set();
         }
 

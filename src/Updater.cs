@@ -354,7 +354,7 @@ namespace LanteMex
             try
             {
                 using (HttpWebResponse response = Open(
-                    FileUrl(m.Url, f.Name), 15000, until, deadline, allowHttp))
+                    FileUrl(m.Url, f.Name), DownloadStepMs, until, deadline, allowHttp))
                 {
                     // A file the header says is longer than stated is refused before
                     // any of it is read.
