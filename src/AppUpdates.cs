@@ -17,7 +17,7 @@ namespace LanteMex {
     // "update-install" installs; anything else only checks.
     public void Ask(string type) {
       bool install = type == "update-install";
-      if (Updater.TurnedOff(Environment.GetEnvironmentVariable("LANTEMEX_UPDATE_OFF"))) {
+      if (Updater.TurnedOff(Environment.GetEnvironmentVariable(Updater.OffSwitch))) {
         Say("error", null, null, install ? "install" : "check"); return;
       }
       lock (gate) {
@@ -54,14 +54,14 @@ namespace LanteMex {
     }
 
     private static bool Newer(Updater.Manifest m) {
-      return m.Windows != null && Updater.CompareVersions(m.Version, "1.3.0") > 0;
+      return m.Windows != null && Updater.CompareVersions(m.Version, BuildInfo.Version) > 0;
     }
 
     private void Check() {
       string url; System.Security.Cryptography.RSAParameters key; bool http;
       Where(out url, out key, out http);
-      var m = Updater.Fetch(url, "lantemex", key, http);
-      if (!Newer(m)) { Say("latest", "1.3.0", null, null); return; }
+      var m = Updater.Fetch(url, Updater.AppId, key, http);
+      if (!Newer(m)) { Say("latest", BuildInfo.Version, null, null); return; }
       if (!CanInstall()) { Say("manual", m.Version, m.Note, null); return; }
       Say("available", m.Version, m.Note, null);
     }
@@ -71,12 +71,12 @@ namespace LanteMex {
       Say("downloading", null, null, null);
       string url; System.Security.Cryptography.RSAParameters key; bool http;
       Where(out url, out key, out http);
-      var m = Updater.Fetch(url, "lantemex", key, http);
-      if (!Newer(m)) { Say("latest", "1.3.0", null, null); return; }
+      var m = Updater.Fetch(url, Updater.AppId, key, http);
+      if (!Newer(m)) { Say("latest", BuildInfo.Version, null, null); return; }
       string path = Updater.Download(m, m.Windows, Paths.UpdatesDir, http);
       // The file is only run if it is the program the manifest describes; the
       // signed manifest is what says so.
-      Updater.CheckProgramVersion(path, m.Version, "1.3.0");
+      Updater.CheckProgramVersion(path, m.Version, BuildInfo.Version);
       Say("ready", m.Version, m.Note, null);
       System.Threading.Thread.Sleep(1500);
       // Setup is about to open its own window. Say that while this one is still
@@ -86,7 +86,7 @@ namespace LanteMex {
     }
 
     private void Say(string state, string latest, string note, string during) {
-      var d = new Dictionary<string, object>(); d["type"] = "update"; d["state"] = state; d["current"] = "1.3.0";
+      var d = new Dictionary<string, object>(); d["type"] = "update"; d["state"] = state; d["current"] = BuildInfo.Version;
       if (latest != null) d["latest"] = latest;
       if (note != null) d["note"] = note;
       if (during != null) d["during"] = during;

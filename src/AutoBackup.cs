@@ -44,7 +44,7 @@ namespace LanteMex {
     // rooted path counts.
     public static string Folder(string dataDir) {
       try {
-        string path = Path.Combine(dataDir, "lantemex-backup-folder.txt");
+        string path = Path.Combine(dataDir, Paths.BackupFolderFileName);
         if (!File.Exists(path)) return null;
         string f = File.ReadAllText(path).Trim();
         return f.Length > 0 && Path.IsPathRooted(f) ? f : null;
@@ -52,10 +52,10 @@ namespace LanteMex {
     }
     public static void Remember(string dataDir, string folder) {
       Directory.CreateDirectory(dataDir);
-      File.WriteAllText(Path.Combine(dataDir, "lantemex-backup-folder.txt"), folder);
+      File.WriteAllText(Path.Combine(dataDir, Paths.BackupFolderFileName), folder);
     }
     public static void Forget(string dataDir) {
-      string path = Path.Combine(dataDir, "lantemex-backup-folder.txt");
+      string path = Path.Combine(dataDir, Paths.BackupFolderFileName);
       if (File.Exists(path)) File.Delete(path);
     }
 

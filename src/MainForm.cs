@@ -153,7 +153,7 @@ namespace LanteMex
             {
                 return;
             }
-            core.Navigate("https://lantemex.example/index.html");
+            core.Navigate(Paths.StartPage);
         }
 
         private void Configure()
@@ -171,7 +171,7 @@ namespace LanteMex
             Try(delegate { settings.IsSwipeNavigationEnabled = false; });
             Try(delegate { settings.IsReputationCheckingRequired = false; });
 
-            core.SetVirtualHostNameToFolderMapping("lantemex.example", webDir,
+            core.SetVirtualHostNameToFolderMapping(Paths.Host, webDir,
                 CoreWebView2HostResourceAccessKind.Allow);
 
             // Navigation stays on the app's own host, and a request for a new window is
@@ -222,7 +222,7 @@ namespace LanteMex
                 return false;
             }
             return parsed.Scheme == Uri.UriSchemeHttps
-                && string.Equals(parsed.Host, "lantemex.example", StringComparison.OrdinalIgnoreCase)
+                && string.Equals(parsed.Host, Paths.Host, StringComparison.OrdinalIgnoreCase)
                 && parsed.Port == 443
                 && string.IsNullOrEmpty(parsed.UserInfo);
         }
@@ -414,7 +414,7 @@ namespace LanteMex
         // the device deletes the file.
         private string DeviceFile
         {
-            get { return Path.Combine(dataDir, "lantemex-device.bin"); }
+            get { return Path.Combine(dataDir, Paths.DeviceFileName); }
         }
 
         private void Device(string type, string key)

@@ -202,7 +202,7 @@ namespace LanteMex
         public static string WindowFile { get { return Path.Combine(Home, "window.txt"); } }
         public static string DeclinedFile { get { return Path.Combine(Home, "install-declined.txt"); } }
         public static string RuntimeRoot { get { return Path.Combine(Home, "runtime"); } }
-        public static string RuntimeDir { get { return Path.Combine(RuntimeRoot, "689526b7f99516e3"); } }
+        public static string RuntimeDir { get { return Path.Combine(RuntimeRoot, BuildInfo.Hash); } }
         public static string UpdatesDir { get { return Path.Combine(Home, "updates"); } }
 
         public static string InstallDir { get { return Path.Combine(LocalAppData, "Programs", "LanteMex"); } }

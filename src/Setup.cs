@@ -12,7 +12,7 @@ namespace LanteMex
     {
         const int SetupWaitMs = 120000;
 
-        static string Description { get { return "LanteMex — 2-step codes"; } }
+        static string Description { get { return Brand.Description; } }
 
         static string Link(string dir, string name)
         {
@@ -179,8 +179,8 @@ namespace LanteMex
             {
                 key.SetValue("DisplayName", "LanteMex");
                 key.SetValue("DisplayIcon", Paths.InstallExe + ",0");
-                key.SetValue("DisplayVersion", "1.3.0");
-                key.SetValue("Publisher", "QUAMEDOR");
+                key.SetValue("DisplayVersion", BuildInfo.Version);
+                key.SetValue("Publisher", Brand.Publisher);
                 key.SetValue("Comments", Description);
                 key.SetValue("InstallLocation", Paths.InstallDir);
                 key.SetValue("InstallDate", DateTime.Now.ToString("yyyyMMdd", CultureInfo.InvariantCulture));
@@ -326,7 +326,7 @@ namespace LanteMex
 
         static Version Mine()
         {
-            return new Version("1.3.0.0");
+            return new Version(BuildInfo.FileVersion);
         }
 
         static Version FileVersionOf(string exe)
