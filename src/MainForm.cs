@@ -571,10 +571,10 @@ namespace LanteMex
             try
             {
                 bytes = new System.Text.UTF8Encoding(false).GetBytes(text);
-                using (FileStream out1 = new FileStream(work, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+                using (FileStream output = new FileStream(work, FileMode.CreateNew, FileAccess.Write, FileShare.None))
                 {
-                    out1.Write(bytes, 0, bytes.Length);
-                    out1.Flush(true);
+                    output.Write(bytes, 0, bytes.Length);
+                    output.Flush(true);
                 }
                 for (int attempt = 0; ; attempt++)
                 {

@@ -206,19 +206,19 @@ namespace LanteMex
             RemoveShortcut(DesktopLink);
             Registry.CurrentUser.DeleteSubKeyTree(Paths.UninstallKey, false);
 
-            bool dataKept = false;
+            bool dataDeleted = false;
             bool dataFailed = false;
-            string dataDir = Path.Combine(Paths.DataDir, "EBWebView");
-            string wherePath = dataDir;
-            if (Directory.Exists(dataDir) && Ui.Ask(
+            string profileDir = Path.Combine(Paths.DataDir, "EBWebView");
+            string wherePath = profileDir;
+            if (Directory.Exists(profileDir) && Ui.Ask(
                     "Also delete your saved codes on this PC?\n\nThey cannot be brought back unless you exported a backup. Choose No to keep them for when LanteMex is installed again.",
                     true))
             {
-                bool folderGone = DeleteFolder(dataDir);
+                bool folderGone = DeleteFolder(profileDir);
                 bool deviceGone = DeleteFileNow(Paths.DeviceFile);
                 DeleteFileNow(Paths.BackupFolderFile);
-                dataKept = folderGone && deviceGone;
-                dataFailed = !dataKept;
+                dataDeleted = folderGone && deviceGone;
+                dataFailed = !dataDeleted;
                 if (folderGone && !deviceGone) wherePath = Paths.DeviceFile;
                 RemoveIfEmpty(Paths.DataDir);
             }
@@ -233,7 +233,7 @@ namespace LanteMex
 
             if (dataFailed)
                 Ui.Error("LanteMex has been removed, but some saved data could not be deleted:\n" + wherePath);
-            else if (dataKept)
+            else if (dataDeleted)
                 Ui.Info("LanteMex has been removed, with your saved codes.");
             else
                 Ui.Info("LanteMex has been removed. Your saved codes are still on this PC; installing LanteMex again brings them back.");
