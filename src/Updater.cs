@@ -433,7 +433,7 @@ namespace LanteMex
             // neither may go past what is left of the whole job.
             long left = until - NowMs();
             if (left <= 0) throw new Refused("too slow");
-            int step = (int)Math.Max(1, Math.Min((long)stepMs, left));
+            int step = (int)Math.Max(1, Math.Min(stepMs, left));
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
             var request = (HttpWebRequest)WebRequest.Create(uri);
             request.Method = "GET";
